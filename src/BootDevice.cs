@@ -206,8 +206,8 @@ namespace SerialBootHost
             WriteArray(packet);
 
             //if array has no data set array length to 0
-            packet = new byte[5];
-            // Command 0x08 with four zero bytes after it, sent framed like a write.
+            packet = new byte[6];
+            // Command 0x08 with the same 6-byte header as a write: address, reserved and count all 0.
             packet[0] = 0x08;
             WriteArray(packet);
 
