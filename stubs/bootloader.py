@@ -48,15 +48,15 @@ def serve(fd):
         elif command == 0x08:
             print("run", flush=True)
             return
-        elif command in (0x02, 0x05) and count == 0:
-            print("end", flush=True)
-            os.write(fd, bytes([ETX]))
         elif command in (0x02, 0x05):
-            if crc16(data) != body[count] | body[count + 1] << 8:
+            if count == 0:
+                print("end", flush=True)
+            elif crc16(data) != body[count] | body[count + 1] << 8:
                 print(f"crc error at 0x{address:06X}", flush=True)
                 continue
-            name, width = ("flash", 6) if command == 0x02 else ("eeprom", 4)
-            print(f"{name} 0x{address:0{width}X}: {data.hex(' ').upper()}", flush=True)
+            else:
+                name, width = ("flash", 6) if command == 0x02 else ("eeprom", 4)
+                print(f"{name} 0x{address:0{width}X}: {data.hex(' ').upper()}", flush=True)
             os.write(fd, bytes([ETX]))
 
 

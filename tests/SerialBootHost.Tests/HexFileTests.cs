@@ -6,7 +6,7 @@ namespace SerialBootHost.Tests
 {
     public class HexFileTests
     {
-        private static string Write(params string[] lines)
+        internal static string Write(params string[] lines)
         {
             string path = Path.GetTempFileName();
             File.WriteAllLines(path, lines);

@@ -20,10 +20,8 @@ namespace SerialBootHost.Tests
 
         private static string HexFileWithData()
         {
-            string path = Path.GetTempFileName();
-            File.WriteAllLines(path, new[] { ":0401000000010203F5", ":03010400040FAA3B", ":020000040030CA",
-                ":0100000011EE", ":0200000400F00A", ":02001000DEAD63", ":00000001FF" });
-            return path;
+            return HexFileTests.Write(":0401000000010203F5", ":03010400040FAA3B", ":020000040030CA",
+                ":0100000011EE", ":0200000400F00A", ":02001000DEAD63", ":00000001FF");
         }
 
         private static Process Start(string file, params string[] args)
