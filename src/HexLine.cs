@@ -18,7 +18,7 @@ namespace SerialBootHost
         public bool Valid { get; private set; }
 
         /// <summary>
-        /// Fields stay at defaults when the line is null or does not start with ':'.
+        /// Fields stay at defaults when the line is null, empty or does not start with ':'.
         /// </summary>
         public HexLine(string line)
         {            
@@ -39,8 +39,7 @@ namespace SerialBootHost
 
             LineArray = Line.ToCharArray();
 
-            // An empty string throws here because index 0 does not exist.
-            if (LineArray[0] != ':')//must begin with ':' to be valid
+            if (LineArray.Length == 0 || LineArray[0] != ':')//must begin with ':' to be valid
                 return false;
 
             return true;
