@@ -194,7 +194,7 @@ namespace SerialBootHost
             catch (Exception e)
             {
                 // No reply within the timeout is reported as the TIMEOUT value.
-                return 0xF0;                               
+                return TIMEOUT;                               
             }            
         }
 
