@@ -177,16 +177,16 @@ namespace SerialBootHost
         /// </summary>
         public byte WriteFlash(byte[] packet)
         {            
-            byte[] STX_PACKET = new byte[1];
-            STX_PACKET[0] = BootDevice.STX;
+            byte[] MarkerPacket = new byte[1];
+            MarkerPacket[0] = BootDevice.STX;
 
-            WriteArray(STX_PACKET);                
+            WriteArray(MarkerPacket);                
 
             WriteArray(packet);               
 
-            STX_PACKET = new byte[1];
-            STX_PACKET[0] = BootDevice.ETX;
-            WriteArray(STX_PACKET);
+            MarkerPacket = new byte[1];
+            MarkerPacket[0] = BootDevice.ETX;
+            WriteArray(MarkerPacket);
             try
             {
                 return (byte)BootPort.ReadByte();
