@@ -165,7 +165,7 @@ namespace SerialBootHost
             {
                 byte x = (byte)((crc >> 8) ^ b);
                 x ^= (byte)(x >> 4);
-                crc = (ushort)((crc << 8) ^ ((UInt16)(x << 12)) ^ ((UInt16)(x << 5)) ^ ((UInt16)x));
+                crc = (ushort)((crc << 8) ^ (x << 12) ^ (x << 5) ^ x);
             }
             return crc;
         }
