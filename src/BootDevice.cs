@@ -58,7 +58,7 @@ namespace SerialBootHost
                 else
                     return false;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -72,7 +72,7 @@ namespace SerialBootHost
                     {
                         BootPort.Close();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
 
                     }
@@ -87,7 +87,7 @@ namespace SerialBootHost
                         BootPort.Close();
                     BootPort.Dispose();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -191,7 +191,7 @@ namespace SerialBootHost
             {
                 return (byte)BootPort.ReadByte();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // No reply within the timeout is reported as the TIMEOUT value.
                 return TIMEOUT;                               
